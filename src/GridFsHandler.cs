@@ -100,7 +100,8 @@ namespace CustomerShopMongoConnection
             if (file.IsDisposed) throw new ObjectDisposedException(nameof(file));
 
             // Do the delete
-            await _bucket.DeleteAsync(ObjectId.Parse(file.BsonId)).ContinueWith(p => file.Dispose());
+            await _bucket.DeleteAsync(ObjectId.Parse(file.BsonId));
+            file.Dispose();
         }
 
         public async Task Rename(GridFsFile file, string newName)
@@ -108,7 +109,8 @@ namespace CustomerShopMongoConnection
             if (file.IsDisposed) throw new ObjectDisposedException(nameof(file));
 
             // Rename the file
-            await _bucket.RenameAsync(ObjectId.Parse(file.BsonId), newName).ContinueWith(p => file.Filename = newName);
+            await _bucket.RenameAsync(ObjectId.Parse(file.BsonId), newName);
+            file.Filename = newName;
         }
     }
 }
