@@ -43,7 +43,7 @@ def handle(r):
     return r.ok()
 
 
-server = mockupdb.MockupDB(port=int(sys.argv[1]) if len(sys.argv) > 1 else 27017, request_timeout=10**6)
+server = mockupdb.MockupDB(port=int(sys.argv[1]) if len(sys.argv) > 1 else 27017)
 server.autoresponds(handle)
 server.run()
 print("mongo stand-in listening on", server.address_string, flush=True)
