@@ -41,9 +41,9 @@ namespace CustomerShopMongoConnection
         }
 
         /// <summary>
-        /// Gets the current connection string
+        /// Gets the current connection string, reading the configuration first if no client exists yet
         /// </summary>
-        public static string CurrentConnectionString => _murl.ToString();
+        public static string CurrentConnectionString { get { _ = Instance; return _murl.ToString(); } }
 
         public static MongoClient Instance
         {
@@ -65,8 +65,9 @@ namespace CustomerShopMongoConnection
         }
 
         /// <summary>
-        /// The database name comes from the path of the current URL.
+        /// The database name comes from the path of the current URL. Taken under the lock, so the
+        /// client and the name come from the same ChangeConnection.
         /// </summary>
-        public static IMongoDatabase Database => Instance.GetDatabase(_murl.DatabaseName);
+        public static IMongoDatabase Database { get { lock (syncRoot) return Instance.GetDatabase(_murl.DatabaseName); } }
     }
 }

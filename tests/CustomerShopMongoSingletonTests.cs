@@ -18,11 +18,12 @@ namespace CustomerShopMongoConnection.Tests
         public void InstanceReadsTheCallersConfigurationWhenNoClientExists()
         {
             ChangeConnection(OtherUrl);
-            typeof(CustomerShopMongoSingleton).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            foreach (string field in new[] { "_instance", "_murl" })
+                typeof(CustomerShopMongoSingleton).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
 
+            Assert.Equal(Configured, CurrentConnectionString);
             Assert.Equal(1, Database.RunCommand<BsonDocument>("{ping: 1}")["ok"].ToInt32());
             Assert.Equal("customershop-tests", Database.DatabaseNamespace.DatabaseName);
-            Assert.Equal(Configured, CurrentConnectionString);
         }
 
         [Fact]
