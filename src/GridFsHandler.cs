@@ -28,8 +28,7 @@ namespace CustomerShopMongoConnection
         /// <returns>MongoDb Objectid</returns>
         public static ObjectId AsGuid(Guid gid)
         {
-            byte[] useful = gid.ToByteArray().Take(12).ToArray();
-            return new ObjectId(useful);
+            return new ObjectId(gid.ToByteArray().Take(12).ToArray());
         }
 
         /// <summary>
@@ -87,8 +86,7 @@ namespace CustomerShopMongoConnection
 
         public GridFsFile UploadStream(string filename, Stream source)
         {
-            var options = new GridFSUploadOptions();
-            var id = _bucket.UploadFromStream(filename, source, options);
+            var id = _bucket.UploadFromStream(filename, source, new GridFSUploadOptions());
 
             // The stored information is read back with a second query to build the returned
             // snapshot.
@@ -99,7 +97,6 @@ namespace CustomerShopMongoConnection
         {
             if (file.IsDisposed) throw new ObjectDisposedException(nameof(file));
 
-            // Do the delete
             await _bucket.DeleteAsync(ObjectId.Parse(file.BsonId));
             file.Dispose();
         }
@@ -108,7 +105,6 @@ namespace CustomerShopMongoConnection
         {
             if (file.IsDisposed) throw new ObjectDisposedException(nameof(file));
 
-            // Rename the file
             await _bucket.RenameAsync(ObjectId.Parse(file.BsonId), newName);
             file.Filename = newName;
         }
