@@ -76,10 +76,8 @@ namespace CustomerShopMongoConnection
 
         public ObjectId UploadBytes(string filename, byte[] bytes)
         {
-            var options = new GridFSUploadOptions();
-
             // The upload is given an empty metadata document rather than none.
-            if (options.Metadata == null) options.Metadata = new BsonDocument();
+            var options = new GridFSUploadOptions { Metadata = new BsonDocument() };
 
             return _bucket.UploadFromBytes(filename, bytes, options);
         }
